@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.IO;
 using WinForms;
+using View = Microsoft.Deployment.WindowsInstaller.View;
 
 namespace CalroFen
 {
@@ -455,6 +456,7 @@ namespace CalroFen
                 string InstalledDevice = CurrentSession["DEVICENAME"];
                 string UtilitySubRegKey = UtilityReg + @"\" + (PrinterNo).ToString();
                 Registry.LocalMachine.CreateSubKey(UtilitySubRegKey);
+                AddRegistryPathToPrinter(UtilitySubRegKey, InstalledDevice, PrinterNo);
                 // When the utility key did not exist, RegKeyRead is null here; the exception is
                 // logged and the action still succeeds.
                 RegKeyRead.Close();
@@ -582,7 +584,7 @@ namespace CalroFen
             try
             {
                 RegistryKey PdReadReg = Registry.LocalMachine;
-                PdReadReg = PdReadReg.OpenSubKey(PrinterPdReg);
+                PdReadReg = PdReadReg.OpenSubKey(PrinterPdReg, true);
                 if (PdReadReg == null)
                 {
                     return false;
@@ -863,13 +865,17 @@ namespace CalroFen
                     string hostNameu = hostName;
                     // Duplicates get a suffix, for example a second "deli" becomes "deli(1)" and a
                     // third "deli(2)", so each list entry keeps its own text.
-                    while (hostNameList.Contains(hostNameu))
+                    // Several ping threads get here at once, so the check and the add are one step.
+                    lock (hostNameList)
                     {
-                        i++;
-                        hostNameu = hostName + "(" + i + ")";
+                        while (hostNameList.Contains(hostNameu))
+                        {
+                            i++;
+                            hostNameu = hostName + "(" + i + ")";
+                        }
+                        //Multiple IP detected
+                        hostNameList.Add(hostNameu);
                     }
-                    //Multiple IP detected
-                    hostNameList.Add(hostNameu);
                     return hostNameu;
                 }
                 return null;
