@@ -36,7 +36,16 @@ namespace RunAction
                     Console.WriteLine(action + ": no such custom action");
                     Environment.Exit(1);
                 }
-                Console.WriteLine(action + ": " + method.Invoke(null, new object[] { session }));
+                try
+                {
+                    Console.WriteLine(action + ": " + method.Invoke(null, new object[] { session }));
+                }
+                catch (TargetInvocationException exp)
+                {
+                    // As the installer does, an action that throws is logged and fails.
+                    session.Log(exp.InnerException.ToString());
+                    Console.WriteLine(action + ": " + ActionResult.Failure);
+                }
             }
             foreach (KeyValuePair<string, string> property in session.Properties)
             {

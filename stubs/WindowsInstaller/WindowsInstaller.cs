@@ -184,11 +184,6 @@ namespace Microsoft.Deployment.WindowsInstaller
             fields = new object[fieldCount + 1];
         }
 
-        public int FieldCount
-        {
-            get { return fields.Length - 1; }
-        }
-
         public object this[int field]
         {
             get { return fields[field]; }
