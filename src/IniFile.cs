@@ -12,6 +12,7 @@ namespace CalroFen
     public class IniFile
     {
         private readonly string Path;
+        private Encoding FileEncoding = new UTF8Encoding(false);
 
         public IniFile(string iniPath)
         {
@@ -80,8 +81,9 @@ namespace CalroFen
             }
         }
 
-        private Encoding FileEncoding = new UTF8Encoding(false);
-
+        /// <summary>
+        /// The file's lines, none when it does not exist; keeps its encoding for WriteLines.
+        /// </summary>
         private List<string> ReadLines()
         {
             List<string> lines = new List<string>();

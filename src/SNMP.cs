@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace CalroFen
 {
@@ -25,7 +26,7 @@ namespace CalroFen
             varBind.AddRange(new byte[] { 0x05, 0x00 });
             List<byte> pdu = new List<byte>();
             // The request id is always a 4-byte INTEGER.
-            pdu.AddRange(Encode(0x02, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(System.Threading.Interlocked.Increment(ref requestId)))));
+            pdu.AddRange(Encode(0x02, BitConverter.GetBytes(IPAddress.HostToNetworkOrder(Interlocked.Increment(ref requestId)))));
             pdu.AddRange(new byte[] { 0x02, 0x01, 0x00, 0x02, 0x01, 0x00 });
             pdu.AddRange(Encode(0x30, Encode(0x30, varBind)));
             List<byte> message = new List<byte> { 0x02, 0x01, 0x00 };

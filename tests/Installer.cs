@@ -105,6 +105,7 @@ namespace CalroFen.Tests
 
         /// <summary>
         /// Presses the dialog's first button and gives its caption and message, as "caption: message".
+        /// Mono's message box keeps its message in the field msgbox_text.
         /// </summary>
         public static string Answer(Form form)
         {

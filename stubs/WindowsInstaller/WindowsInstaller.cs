@@ -122,7 +122,7 @@ namespace Microsoft.Deployment.WindowsInstaller
         /// </summary>
         public View OpenView(string sql)
         {
-            Match match = Regex.Match(sql, @"^\s*SELECT\s+\*\s+FROM\s+`?(\w+)`?\s*$", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(sql, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 throw new ArgumentException("Unsupported query: " + sql);
