@@ -43,7 +43,10 @@ static int write_tlv(unsigned char *out, int type, int long_form, const unsigned
         out[at++] = 0x81;
     }
     out[at++] = length;
-    memmove(out + at, value, length);
+    if (length > 0)
+    {
+        memmove(out + at, value, length);
+    }
     return at + length;
 }
 
@@ -59,7 +62,7 @@ int main(int argc, char **argv)
     }
     for (;;)
     {
-        unsigned char in[1500], value[200], varbind[256], list[300], pdu[400], message[600], reply[700];
+        unsigned char in[1500], value[160], varbind[256], list[300], pdu[400], message[600], reply[700];
         struct sockaddr_in peer;
         socklen_t peer_size = sizeof peer;
         int size = recvfrom(sock, in, sizeof in, 0, (struct sockaddr *)&peer, &peer_size);
@@ -88,7 +91,7 @@ int main(int argc, char **argv)
             continue;
         }
         int found = oid == sizeof DEVICE_DESCR && memcmp(in + at, DEVICE_DESCR, oid) == 0;
-        int name = strlen(argv[2]) > 100 ? 100 : strlen(argv[2]);
+        int name = strlen(argv[2]) > 64 ? 64 : strlen(argv[2]);
         int n = write_tlv(value, 0x06, 0, in + at, oid);
         n += found ? write_tlv(value + n, 0x04, 0, (unsigned char *)argv[2], name) : write_tlv(value + n, 0x05, 0, NULL, 0);
         n = write_tlv(varbind, 0x30, 0, value, n);
