@@ -12,7 +12,7 @@ namespace RunAction
     /// </summary>
     public static class Program
     {
-        public static int Main(string[] args)
+        public static void Main(string[] args)
         {
             Session session = new Session();
             List<string> actions = new List<string>();
@@ -57,7 +57,6 @@ namespace RunAction
             }
             // Like the installer's custom-action server, end the process even if a dialog is open.
             Environment.Exit(0);
-            return 0;
         }
     }
 }

@@ -36,7 +36,7 @@ namespace CalroFen
         public void Write(string key, string value, string section)
         {
             List<string> lines = ReadLines();
-            string entry = key.Trim() + "=" + (value ?? "").Trim();
+            string entry = key.Trim() + "=" + value.Trim();
             int line = FindKey(lines, key, section);
             if (line >= 0)
             {

@@ -19,10 +19,10 @@ namespace CalroFen
         /// and returns the reply in a 1024-byte buffer; throws a SocketException when no reply comes
         /// within two seconds.
         /// </summary>
-        public byte[] get(string request, string host, string community, string mibstring)
+        public byte[] get(string action, string agent, string community, string oid)
         {
             byte[] packet = new byte[1024];
-            List<byte> varBind = Encode(0x06, EncodeOid(mibstring));
+            List<byte> varBind = Encode(0x06, EncodeOid(oid));
             varBind.AddRange(new byte[] { 0x05, 0x00 });
             List<byte> pdu = new List<byte>();
             // The request id is always a 4-byte INTEGER.
@@ -31,15 +31,15 @@ namespace CalroFen
             pdu.AddRange(Encode(0x30, Encode(0x30, varBind)));
             List<byte> message = new List<byte> { 0x02, 0x01, 0x00 };
             message.AddRange(Encode(0x04, Encoding.ASCII.GetBytes(community)));
-            message.AddRange(Encode(request == "getnext" ? (byte)0xA1 : (byte)0xA0, pdu));
+            message.AddRange(Encode(action == "getnext" ? (byte)0xA1 : (byte)0xA0, pdu));
             byte[] sent = Encode(0x30, message).ToArray();
 
             using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 socket.ReceiveTimeout = 2000;
-                EndPoint agent = new IPEndPoint(IPAddress.Parse(host), 161);
-                socket.SendTo(sent, agent);
-                socket.ReceiveFrom(packet, ref agent);
+                EndPoint endPoint = new IPEndPoint(IPAddress.Parse(agent), 161);
+                socket.SendTo(sent, endPoint);
+                socket.ReceiveFrom(packet, ref endPoint);
             }
             return packet;
         }
