@@ -107,9 +107,9 @@ namespace CalroFen
             //get printer number from registory printer location.
             RegistryKey rkTest = Registry.LocalMachine;
             rkTest = rkTest.OpenSubKey(RegLocation + printerName + PrinterProperty);
-            object value = rkTest.GetValue("PrinterNo");
-            // A printer that never got a number has no utility subkey, so there is nothing to
-            // remove and the call still counts as success.
+            object value = rkTest?.GetValue("PrinterNo");
+            // A printer that never got a number, or has no key there, has no utility subkey, so
+            // there is nothing to remove and the call still counts as success.
             if (value == null)
             {
                 return true;
@@ -139,8 +139,8 @@ namespace CalroFen
                 //get printer number from registory printer location.
                 RegistryKey rkTest = Registry.LocalMachine;
                 rkTest = rkTest.OpenSubKey(RegLocation + printerName + PrinterProperty);
-                object value = rkTest.GetValue("PrinterNo");
-                string printerNo = value.ToString();
+                object value = rkTest?.GetValue("PrinterNo");
+                string printerNo = value?.ToString();
                 // Printer number 1 has no numbered Run entry, so nothing is deleted for it.
                 if (value == null||printerNo=="1")
                 {
@@ -287,9 +287,7 @@ namespace CalroFen
                 //deleting each printers founded
                 RemoveRegstryEntry(selectedPrinter);
                 RemoveRegstryRun(selectedPrinter);
-                // LIKE '%name' also matches other printers whose DeviceID ends with the selected
-                // name, and each of them is deleted.
-                string selectQuery = string.Format("SELECT * FROM Win32_Printer Where DeviceID LIKE '%{0}'", EscapeWql(selectedPrinter));
+                string selectQuery = string.Format("SELECT * FROM Win32_Printer Where DeviceID = '{0}'", EscapeWql(selectedPrinter));
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", selectQuery);
                 //deleting each printers founded
                 foreach (ManagementObject printer in searcher.Get())
@@ -321,7 +319,7 @@ namespace CalroFen
             string ModelName = CurrentSession["DEVICENAME"];
 
             // The dialog runs on its own thread so this thread can keep polling WMI while the
-            // dialog is modal.
+            // dialog is modal; that thread is ended when the wait is over.
             ThreadStart ThrdStart = delegate
             {
                 var form = new WinForms.WaitingDialog("Please Connect the printer", "&Cancel") { TopMost = true };
@@ -333,7 +331,8 @@ namespace CalroFen
                     IsUserCanced = true;
                 }
             };
-            new Thread(ThrdStart).Start();
+            Thread waitingThread = new Thread(ThrdStart);
+            waitingThread.Start();
 
             try
             {
@@ -367,6 +366,7 @@ namespace CalroFen
             {
                 CurrentSession.Log(exp.Message + exp.StackTrace);
             }
+            waitingThread.Abort();
             return ActionResult.Success;
         }
 
@@ -448,9 +448,11 @@ namespace CalroFen
 
                 if (RegKeyRead != null)
                 {
-                    // Numbering follows the count, for example subkeys 1, 2 and 4 give 3 + 1 = 4,
-                    // which already exists, and CreateSubKey then just opens it.
-                    PrinterNo = PrinterNo + RegKeyRead.SubKeyCount;
+                    // The first number with no subkey, for example subkeys 1, 2 and 4 give 3.
+                    while (Array.IndexOf(RegKeyRead.GetSubKeyNames(), PrinterNo.ToString()) >= 0)
+                    {
+                        PrinterNo++;
+                    }
                 }
                 //Get device name from parameter.
                 string InstalledDevice = CurrentSession["DEVICENAME"];
@@ -678,9 +680,10 @@ namespace CalroFen
 
             //Get the gateway address and split into parts.
             string ip = NetworkGateway();
-            // Without a gateway there is no range to scan.
+            // Without a gateway there is no range to scan, so the dialog is closed at once.
             if (string.IsNullOrEmpty(ip))
             {
+                waitingThread.Abort();
                 return;
             }
             string[] PingCop = ip.Split(new char[] { '.' });
@@ -768,7 +771,8 @@ namespace CalroFen
             pingCompletedIP++;
             PingReply reply = e.Reply;
             string ipAddress = null;
-            if (e.Cancelled)
+            // A ping that failed with an error has no reply.
+            if (e.Cancelled || reply == null)
             {
                 ((AutoResetEvent)e.UserState).Set();
                 return;
@@ -1094,7 +1098,6 @@ namespace CalroFen
             // Runs ChangePrinterName on a separate thread and waits for it, so this action returns
             // only after the INF edits finish.
             CurrentSession = session;
-            MessageBox.Show("");
             Thread Change = new Thread(delegate ()
             {
                 ChangePrinterName();
@@ -1110,12 +1113,10 @@ namespace CalroFen
         private static void ChangePrinterName()
         {
             string infName = CurrentSession["Info"];
-            MessageBox.Show(infName);
              // The loop has no delay and no limit, so it runs until the file exists.
              do
              {}while (!File.Exists(infName));
                
-                        MessageBox.Show("File found");
                         IniFile ini = new IniFile(infName);
                         if (ini == null)
                         {
@@ -1125,7 +1126,6 @@ namespace CalroFen
                         string key = "\"Deli L1050 Series\"";
                         string section = "Deli.NTx86";
                         string newName = CurrentSession["DEVICENAME"];
-                        MessageBox.Show(newName);
                         //32 bit
                         string savekey = ini.Read(key, section);
                         ini.DeleteKey(key, section);

@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Sets up (up) or takes down (down) the test network for SearchPrinters, as root: the scanner's
-# network namespace calrofen-scan (198.51.100.2/24, default route via .1) joined by a veth pair to
+# network namespace calrofen-scan (198.51.100.2/25, default route via .1) joined by a veth pair to
 # the hosts' namespace calrofen-hosts (.1 and the hosts .10, .11, .12). Two stand-in printers
 # (out/snmpagent) at .10 and .11 share the name deli-p200.office; .12 answers as laser-x.office.
+# The scanner's /25 ends at .127, inside the swept /24: no ping to that broadcast gets a reply.
 # Anything that scans runs only inside the scanner's namespace: ip netns exec calrofen-scan ...
 set -e
 out=$(cd "$(dirname "$0")/../out" && pwd)
@@ -26,7 +27,7 @@ ip netns add calrofen-scan
 ip netns add calrofen-hosts
 ip link add calrofen0 netns calrofen-scan type veth peer name calrofen1 netns calrofen-hosts
 ip -n calrofen-scan link set lo up
-ip -n calrofen-scan addr add $net.2/24 dev calrofen0
+ip -n calrofen-scan addr add $net.2/25 dev calrofen0
 ip -n calrofen-scan link set calrofen0 up
 ip -n calrofen-scan route add default via $net.1
 ip -n calrofen-hosts link set lo up
@@ -38,8 +39,8 @@ ip -n calrofen-hosts link set calrofen1 up
 # Mono's Ping looks each address up in reverse first: the test hosts are named here, and every
 # other lookup fails at once instead of waiting for a name server.
 mkdir -p /etc/netns/calrofen-scan
-printf '127.0.0.1 localhost\n%s.1 gateway.test\n%s.2 scanner.test\n%s.10 printer10.test\n%s.11 printer11.test\n%s.12 printer12.test\n' \
-    $net $net $net $net $net > /etc/netns/calrofen-scan/hosts
+printf '127.0.0.1 localhost\n%s.1 gateway.test\n%s.2 scanner.test\n%s.10 printer10.test\n%s.11 printer11.test\n%s.12 printer12.test\n%s.127 broadcast.test\n' \
+    $net $net $net $net $net $net > /etc/netns/calrofen-scan/hosts
 echo 'nameserver 127.0.0.1' > /etc/netns/calrofen-scan/resolv.conf
 
 ip netns exec calrofen-hosts "$out/snmpagent" $net.10 deli-p200.office &

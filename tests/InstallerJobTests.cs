@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 using static CalroFen.Tests.Installer;
 
@@ -170,10 +171,10 @@ namespace CalroFen.Tests
                 "[deli.ntamd64]\r\n\"deli l1050 series\"=DeliL1050, USBPRINT\\DeliL1050\r\n" +
                 "[Deli.NTx86.6.0]\r\n\"Deli L1050 Series\"=DeliL1050.6\r\n" +
                 "[Deli.NTamd64.6.0]\r\n\"Deli L1050 Series\"=DeliL1050.6\r\nOther=1\r\n");
-            var dialogs = AnswerDialogs(4);
             Session session = NewSession("Info=" + inf, "DEVICENAME=Deli L1050 (Office)");
-            Assert.Equal(ActionResult.Success, CustomActions.ChangePrinterNameForUSB(session));
-            Assert.Equal(4, dialogs.Result.Count);
+            Task<ActionResult> change = Task.Run(() => CustomActions.ChangePrinterNameForUSB(session));
+            Assert.True(change.Wait(10000), "the action waits for an answer");
+            Assert.Equal(ActionResult.Success, change.Result);
             Assert.Equal(
                 "[Version]\r\nSignature=\"$Windows NT$\"\r\n\r\n" +
                 "[Deli.NTx86]\r\nDeli L1050 (Office)=DeliL1050, USBPRINT\\DeliL1050\r\n\r\n" +

@@ -2,6 +2,7 @@ using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -96,8 +97,11 @@ namespace CalroFen.Tests
         public void DeleteSelectedPrinterRemovesThatPrinterOnly()
         {
             AddNumberedPrinters();
+            AddPrinter("Old Deli Lab", "Deli L1050", "IP_198.51.100.12");
 
             Assert.Equal(ActionResult.Success, CustomActions.DeleteSelectedPrinter(NewSession("EXISTINGPRINTERS=Deli Lab")));
+            // The placeholder row names no printer.
+            Assert.Equal(ActionResult.Success, CustomActions.DeleteSelectedPrinter(NewSession("EXISTINGPRINTERS=---------")));
 
             Assert.False(KeyExists(PrintersKey + @"\Deli Lab"));
             Assert.False(KeyExists(PortsKey + @"\IP_198.51.100.11"));
@@ -106,6 +110,7 @@ namespace CalroFen.Tests
             Assert.True(KeyExists(PrintersKey + @"\Deli Office"));
             Assert.True(KeyExists(PortsKey + @"\IP_198.51.100.10"));
             Assert.True(KeyExists(@"SOFTWARE\Deli\Printers\1"));
+            Assert.True(KeyExists(PrintersKey + @"\Old Deli Lab") && KeyExists(PortsKey + @"\IP_198.51.100.12"));
         }
 
         // Its cancel flag stays set for the rest of the process, so this one test covers both ends.
@@ -121,6 +126,7 @@ namespace CalroFen.Tests
             Assert.Equal(ActionResult.Success, waiting.Result);
             Assert.Equal("Deli USB", found["DEVICENAME"]);
             Assert.Equal("", found["USERCANCEL"]);
+            Assert.True(SpinWait.SpinUntil(() => !first.Visible, 5000), "the dialog is still shown");
 
             Session cancelled = NewSession("DEVICENAME=Deli Other");
             waiting = Task.Run(() => CustomActions.WaitForUSBtoInstall(cancelled));
@@ -128,7 +134,6 @@ namespace CalroFen.Tests
             Assert.Equal(ActionResult.Success, waiting.Result);
             Assert.Equal("DELI PRINTER", cancelled["DEVICENAME"]);
             Assert.Equal("yes", cancelled["USERCANCEL"]);
-            Answer(first);
         }
 
         /// <summary>

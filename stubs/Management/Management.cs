@@ -1,5 +1,5 @@
 // Stand-in for WMI (System.Management), whose Mono build throws NotImplementedException. It answers
-// "SELECT * FROM <class> Where <property> LIKE '<pattern>'" for Win32_Printer and
+// "SELECT * FROM <class> Where <property> LIKE '<pattern>'" (or = '<value>') for Win32_Printer and
 // Win32_TCPIPPrinterPort from the registry keys where the Windows spooler keeps printers and ports.
 using Microsoft.Win32;
 using System;
@@ -89,14 +89,16 @@ namespace System.Management
 
         public ManagementObjectCollection Get()
         {
-            Match match = Regex.Match(query, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s+WHERE\s+(\w+)\s+LIKE\s+'((?:[^'\\]|\\.)*)'\s*$", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(query, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s+WHERE\s+(\w+)\s*(LIKE\s|=)\s*'((?:[^'\\]|\\.)*)'\s*$", RegexOptions.IgnoreCase);
             if (!match.Success)
             {
                 throw new ManagementException("Invalid query");
             }
             string wmiClass = match.Groups[1].Value;
             string property = match.Groups[2].Value;
-            Regex like = LikePattern(Regex.Replace(match.Groups[3].Value, @"\\(.)", "$1"));
+            string pattern = Regex.Replace(match.Groups[4].Value, @"\\(.)", "$1");
+            // = compares the whole value, as LIKE does with no wildcards, ignoring case.
+            Regex like = match.Groups[3].Value == "=" ? new Regex("^" + Regex.Escape(pattern) + "$", RegexOptions.IgnoreCase) : LikePattern(pattern);
 
             ManagementObjectCollection found = new ManagementObjectCollection();
             bool printers = wmiClass.Equals("Win32_Printer", StringComparison.OrdinalIgnoreCase);
