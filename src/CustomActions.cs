@@ -345,7 +345,6 @@ namespace CalroFen
                     ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", selectQuery);
                     foreach (var printer in searcher.Get())
                     {
-                        ManagementObject InfoMO = (ManagementObject)printer;
                         FindStatus++;
                     }
                     // Any match ends the wait; the number of matches does not matter.
@@ -901,12 +900,11 @@ namespace CalroFen
         {
             CurrentSession.Log("GetMibName:"+agent);
             string community = "public";
-            byte[] ByteArray = new byte[1024];
             string strAction = "get";
             string oid = "1.3.6.1.2.1.25.3.2.1.3.1";
             string resultstrg;
             SNMP snmpObj = new SNMP();
-            ByteArray = snmpObj.get(strAction, agent, community, oid);
+            byte[] ByteArray = snmpObj.get(strAction, agent, community, oid);
             // Takes 25 bytes from offset 49 of the reply, so the name is read correctly only when
             // the reply has that fixed layout and is at least 74 bytes long.
             resultstrg = Encoding.ASCII.GetString(ByteArray, 49, 25);            
@@ -981,7 +979,7 @@ namespace CalroFen
             try
             {
                 //Then allocate the buffer and get the results.
-                pPort = Marshal.AllocHGlobal(Convert.ToInt32(dwNeeded + 1));
+                pPort = Marshal.AllocHGlobal(dwNeeded + 1);
                 i = EnumPorts("", 2, pPort, dwNeeded, ref dwNeeded, ref dwReturned);
                 // A nonzero result means dwReturned PORT_INFO_2 entries sit back to back at the
                 // start of the buffer.
@@ -1000,11 +998,9 @@ namespace CalroFen
                     pTemp = IntPtr.Zero;
                     for (int n = 0; n < dwReturned; n++)
                     {
-                        string controll = "LOCALPORTS";
                         string value = port_info[n].pPortName;
                         string display = string.Format("{0} {1} ( {2} ) ", port_info[n].pPortName, "\t\t\t", port_info[n].pDescription);
-                        string ctrl = ControllerType.ComboBox.ToString();
-                        AddRecordToList(controll, value, display, ctrl);
+                        AddRecordToList("LOCALPORTS", value, display, ControllerType.ComboBox.ToString());
                         // The first port becomes the default value of LOCALPORTS.
                         if (n == 0)
                         {
