@@ -382,7 +382,7 @@ namespace CalroFen
                 //searching printer with model name
                 string SelectedPrinter = "";
                 string SelectedText = "";
-                int WriteIndexOp = 0;
+                int PrinterCount = 0;
                 string selectQuery = string.Format(@"SELECT * FROM Win32_Printer Where DriverName LIKE '%{0}'", EscapeWql(ModelName));
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", selectQuery);
 
@@ -399,7 +399,7 @@ namespace CalroFen
                     string deviceName = printer.Properties["DeviceID"].Value.ToString();
                     //Add all printer model installed to combo box
                     AddRecordToList("EXISTINGPRINTERS", deviceName, deviceName, ControllerType.ComboBox.ToString());
-                    WriteIndexOp++;
+                    PrinterCount++;
                     // Remembers the first printer found; it becomes the selection when exactly one
                     // printer exists.
                     if (SelectedPrinter == "")
@@ -408,7 +408,7 @@ namespace CalroFen
                     }
                 }
                 //remove one from combo list if more than one value available
-                if (WriteIndexOp > 1)
+                if (PrinterCount > 1)
                 {
                     CurrentSession["LASTPRINTER"] = "no";
                     CurrentSession["ChoosePrinterToRemove"] = "removeOne";
@@ -685,7 +685,7 @@ namespace CalroFen
                 waitingThread.Abort();
                 return;
             }
-            string[] PingCop = ip.Split(new char[] { '.' });
+            string[] ipParts = ip.Split(new char[] { '.' });
             //ip range start y address
             int attempts = 1;
             // 10 ms timeout per ping, which keeps the scan of 253 addresses short.
@@ -706,7 +706,7 @@ namespace CalroFen
                     PingThread[p % ProcCount].Join();
                 }
                 // The address is built inside the loop body so each thread captures its own copy.
-                string ping_ip = PingCop[0] + "." + PingCop[1] + "." + PingCop[2] + "." + p;
+                string ping_ip = ipParts[0] + "." + ipParts[1] + "." + ipParts[2] + "." + p;
 
                 PingThread[p % ProcCount] = new Thread(delegate ()
                 {
@@ -865,21 +865,21 @@ namespace CalroFen
 
                     //unique the host name
                      int i = 0;
-                    string hostNameu = hostName;
+                    string uniqueHostName = hostName;
                     // Duplicates get a suffix, for example a second "deli" becomes "deli(1)" and a
                     // third "deli(2)", so each list entry keeps its own text.
                     // Several ping threads get here at once, so the check and the add are one step.
                     lock (hostNameList)
                     {
-                        while (hostNameList.Contains(hostNameu))
+                        while (hostNameList.Contains(uniqueHostName))
                         {
                             i++;
-                            hostNameu = hostName + "(" + i + ")";
+                            uniqueHostName = hostName + "(" + i + ")";
                         }
                         //Multiple IP detected
-                        hostNameList.Add(hostNameu);
+                        hostNameList.Add(uniqueHostName);
                     }
-                    return hostNameu;
+                    return uniqueHostName;
                 }
                 return null;
             }
@@ -908,9 +908,9 @@ namespace CalroFen
             // Takes 25 bytes from offset 49 of the reply, so the name is read correctly only when
             // the reply has that fixed layout and is at least 74 bytes long.
             resultstrg = Encoding.ASCII.GetString(ByteArray, 49, 25);            
-            char[] MyChar = { '.' };
+            char[] Separator = { '.' };
             // Keeps the text before the first dot, for example "deli.x" gives "deli".
-            string[] strArray = resultstrg.Split(MyChar, 2);
+            string[] strArray = resultstrg.Split(Separator, 2);
             CurrentSession.Log("GetMibName:"+strArray[0]);
             return strArray[0];
         }
@@ -1384,13 +1384,13 @@ namespace CalroFen
         public static ActionResult UpdateDeviceName(Session session)
         {
             CurrentSession = session;
-            bool IsNew = false;
+            bool IsInstalled = false;
             string ModelName = CurrentSession["MODELNAME"];
             string NewDevice = CurrentSession["DEVICENAME"];
             string id = CurrentSession["INSTALLEDDEVICE"];
-            char[] MyChar = { '\r' };
+            char[] Separator = { '\r' };
             // Splits the list built by EnumDevice back into DeviceIDs, one per carriage return.
-            string[] Names = id.Split(MyChar);
+            string[] Names = id.Split(Separator);
 
             string selectQuery = string.Format(@"SELECT * FROM Win32_Printer Where DriverName LIKE '%{0}'", EscapeWql(ModelName));
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", selectQuery);
@@ -1398,17 +1398,17 @@ namespace CalroFen
             // are new, the last one returned wins, and when none are new DEVICENAME is unchanged.
             foreach (ManagementObject printer in searcher.Get())
             {
-                IsNew = false;
+                IsInstalled = false;
                 string deviceID = printer.Properties["DeviceID"].Value.ToString();
                 foreach (string single in Names)
                 {
                     if (deviceID == single)
                     {
-                        IsNew = true;
+                        IsInstalled = true;
                         break;
                     }
                 }
-                if(!IsNew)
+                if(!IsInstalled)
                     {
                     NewDevice = deviceID;
                 }
